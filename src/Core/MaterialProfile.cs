@@ -1,0 +1,22 @@
+/*
+ * Carries one material's maximum and minimum support and its support loss per meter horizontally
+ * and vertically; being a struct, it is copied on assignment.
+ */
+namespace TelmeVia.Core;
+
+internal struct MaterialProfile
+{
+    internal float MaxSupport;
+    internal float MinSupport;
+    internal float HorizontalLossPerMeter;
+    internal float VerticalLossPerMeter;
+
+    internal MaterialProfile(float maxSupport, float minSupport, float horizontalLossPerMeter,
+        float verticalLossPerMeter)
+    {
+        MaxSupport = maxSupport;
+        MinSupport = minSupport;
+        HorizontalLossPerMeter = horizontalLossPerMeter;
+        VerticalLossPerMeter = verticalLossPerMeter;
+    }
+}

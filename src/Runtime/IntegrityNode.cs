@@ -7,7 +7,6 @@
  * while keeping its list objects.
  */
 using TelmeVia.Core;
-using TelmeVia.Unity;
 using System.Collections.Generic;
 using UnityEngine;
 

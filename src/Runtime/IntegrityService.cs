@@ -2697,7 +2697,7 @@ namespace TelmeVia.Runtime
             // With unchanged links, a newly queued solve still needs the debounce pushed forward,
             // which MutatedGraph would otherwise have done.
             bool forwardDescendantQueued = QueueSolve(target);
-            if (result != LinkCommitResult.Unchanged)
+            if (result != LinkCommitResult.None)
             {
                 MutatedGraph();
             }

@@ -168,6 +168,8 @@ namespace TelmeVia
         private void SubscribeConfigEvents()
         {
             Settings.Mode.SettingChanged += OnGraphConfigChanged;
+            Settings.Model.SettingChanged += OnGraphConfigChanged;
+            Settings.FlexibleLossMultiplier.SettingChanged += OnGraphConfigChanged;
             Settings.SpatialCellSize.SettingChanged += OnGraphConfigChanged;
             Settings.ContactPadding.SettingChanged += OnGraphConfigChanged;
             Settings.MaximumOverlapResults.SettingChanged += OnGraphConfigChanged;
@@ -180,6 +182,7 @@ namespace TelmeVia
             Settings.CustomVerticalLossMultiplier.SettingChanged += OnGraphConfigChanged;
             Settings.WorkBudgetMilliseconds.SettingChanged += OnRuntimeConfigChanged;
             Settings.ActiveAreaReconcileSeconds.SettingChanged += OnRuntimeConfigChanged;
+            Settings.ProtectUnreadyZoneSupport.SettingChanged += OnRuntimeConfigChanged;
             Settings.RequireInitialStableGraphBeforeReplace.SettingChanged += OnRuntimeConfigChanged;
             Settings.MaximumPooledNodeLists.SettingChanged += OnRuntimeConfigChanged;
             Settings.MaximumRetainedNodeListCapacity.SettingChanged += OnRuntimeConfigChanged;
@@ -202,6 +205,8 @@ namespace TelmeVia
         {
             if (Settings == null) return;
             Settings.Mode.SettingChanged -= OnGraphConfigChanged;
+            Settings.Model.SettingChanged -= OnGraphConfigChanged;
+            Settings.FlexibleLossMultiplier.SettingChanged -= OnGraphConfigChanged;
             Settings.SpatialCellSize.SettingChanged -= OnGraphConfigChanged;
             Settings.ContactPadding.SettingChanged -= OnGraphConfigChanged;
             Settings.MaximumOverlapResults.SettingChanged -= OnGraphConfigChanged;
@@ -214,6 +219,7 @@ namespace TelmeVia
             Settings.CustomVerticalLossMultiplier.SettingChanged -= OnGraphConfigChanged;
             Settings.WorkBudgetMilliseconds.SettingChanged -= OnRuntimeConfigChanged;
             Settings.ActiveAreaReconcileSeconds.SettingChanged -= OnRuntimeConfigChanged;
+            Settings.ProtectUnreadyZoneSupport.SettingChanged -= OnRuntimeConfigChanged;
             Settings.RequireInitialStableGraphBeforeReplace.SettingChanged -= OnRuntimeConfigChanged;
             Settings.MaximumPooledNodeLists.SettingChanged -= OnRuntimeConfigChanged;
             Settings.MaximumRetainedNodeListCapacity.SettingChanged -= OnRuntimeConfigChanged;
@@ -234,8 +240,8 @@ namespace TelmeVia
 
         private void OnGraphConfigChanged(object sender, EventArgs eventArgs)
         {
-            if (Integrity == null || !worldSessionActive) return;
             RefreshRuntimeFlags();
+            if (Integrity == null || !worldSessionActive) return;
             Integrity.MarkRuntimeOptionsDirty();
             LogInfo("Integrity configuration changed. Rebuilding graph. Mode=" + RuntimeMode + ".");
             Integrity.BeginWorldSession(Time.realtimeSinceStartup);

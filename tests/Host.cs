@@ -30,6 +30,7 @@ namespace TelmeVia.Tests
         }
 
         public World World { get; }
+        internal Config.BetterBuildConfig Settings { get { return World.Plugin.Settings; } }
         public string Log { get { return log.ToString(); } }
         public string ConfigFile { get { return Path.Combine(Paths.ConfigPath, Launch.PluginGuid + ".cfg"); } }
 

@@ -161,6 +161,7 @@ namespace TelmeVia.Runtime
         /// </summary>
         private double cachedWorkBudgetMilliseconds;
         private float cachedContactPadding;
+        private float cachedFlexibleLossMultiplier;
         private int cachedMaximumOverlapResults;
         private int cachedMaximumIslandNodes;
         private float cachedSolveDebounceSeconds;
@@ -377,13 +378,15 @@ namespace TelmeVia.Runtime
         }
 
         /// <summary>
-        /// Starts from a full Reset, then schedules the first reconciliation, zone check and
-        /// ownership sweep for now and the first cache release sweep five seconds later. A
-        /// heartbeat interval of 0 sets the heartbeat time to infinity, which disables it.
+        /// Starts from a full Reset with the configured spatial cell size, then schedules the first
+        /// reconciliation, zone check and ownership sweep for now and the first cache release sweep
+        /// five seconds later. A heartbeat interval of 0 sets the heartbeat time to infinity, which
+        /// disables it.
         /// </summary>
         internal void BeginWorldSession(float realtimeSinceStartup)
         {
             Reset();
+            spatialHash.SetCellSize(GetSpatialCellSize());
             currentRealtimeSinceStartup = realtimeSinceStartup;
             dedicatedServer = IsDedicatedServer();
             streamingSafetyActive = config.ProtectUnreadyZoneSupport.Value;
@@ -3036,15 +3039,21 @@ namespace TelmeVia.Runtime
         /// <summary>
         /// Pieces that need no support, and anchors, get the material maximum. Otherwise direct is
         /// the best single source value after its link's retained fraction, counting only live
-        /// sources. VanillaFlexible returns that value capped at the maximum. Other models also
-        /// feed every contact point of each positive source into supportKernel, which combines them
-        /// with direct.
+        /// sources. Fast returns that value capped at the maximum. VanillaFlexible scales both losses
+        /// by the Flexible Loss Multiplier and also feeds every contact point of each positive
+        /// source into supportKernel, which combines them with direct.
         /// </summary>
         private float CalculateSupport(IntegrityNode target)
         {
             if (!target.RequiresSupport || target.IsAnchor) return target.Material.MaxSupport;
             float direct = 0f;
-            bool blended = structuralModel != StructuralModel.VanillaFlexible;
+            bool blended = structuralModel == StructuralModel.VanillaFlexible;
+            CoreMaterialProfile material = target.Material;
+            if (blended)
+            {
+                material.HorizontalLossPerMeter *= cachedFlexibleLossMultiplier;
+                material.VerticalLossPerMeter *= cachedFlexibleLossMultiplier;
+            }
             supportKernel.Clear();
             for (int index = 0; index < target.Links.Count; index++)
             {
@@ -3052,7 +3061,7 @@ namespace TelmeVia.Runtime
                 IntegrityNode source;
                 if (!nodes.TryGetValue(link.OtherId, out source) || !source.CanTransmitSupport) continue;
                 float sourceSupport = source.WorkingSupport;
-                if (source.IsAlive) direct = Mathf.Max(direct, sourceSupport * link.Contact.DirectRetainedFraction(target.Material));
+                if (source.IsAlive) direct = Mathf.Max(direct, sourceSupport * link.Contact.DirectRetainedFraction(material));
                 if (!blended || sourceSupport <= 0f) continue;
                 for (int point = 0; point < link.Contact.PointCount; point++)
                 {
@@ -3060,7 +3069,7 @@ namespace TelmeVia.Runtime
                     supportKernel.Add(
                         contactPoint.X,
                         contactPoint.Z,
-                        sourceSupport * contactPoint.RetainedFraction(target.Material));
+                        sourceSupport * contactPoint.RetainedFraction(material));
                 }
             }
             return blended ? supportKernel.Evaluate(direct, target.Material.MaxSupport) : Mathf.Min(direct, target.Material.MaxSupport);
@@ -3589,6 +3598,7 @@ namespace TelmeVia.Runtime
             currentRealtimeSinceStartup = realtimeSinceStartup;
             cachedWorkBudgetMilliseconds = Math.Max(0.1, Math.Min(25d, config.WorkBudgetMilliseconds.Value));
             cachedContactPadding = Mathf.Clamp(config.ContactPadding.Value, 0f, 1f);
+            cachedFlexibleLossMultiplier = Mathf.Clamp(config.FlexibleLossMultiplier.Value, 0.05f, 10f);
             cachedMaximumOverlapResults = Math.Max(128, Math.Min(16384, config.MaximumOverlapResults.Value));
             cachedMaximumIslandNodes = Math.Max(100, Math.Min(500000, config.MaximumIslandNodes.Value));
             // The debounce is configured in milliseconds and stored in seconds. Example: 250

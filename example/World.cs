@@ -11,7 +11,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -27,13 +26,12 @@ namespace TelmeVia.Example
     public sealed class World : IDisposable
     {
         /// <summary>
-        /// Settling ends once no printed value has changed for this many frames and a real second,
-        /// or after the limit. Each frame also waits a millisecond, as a game frame takes real
-        /// time, so work that the plug-in runs on another thread can finish.
+        /// Settling ends once no printed value has changed for this many frames, or after the
+        /// limit. Each frame also waits a millisecond, as a game frame takes real time, so work
+        /// that the plug-in runs on another thread can finish.
         /// </summary>
         private const int SettledFrames = 180;
         private const int MaximumSettleFrames = 3600;
-        private static readonly TimeSpan SettledTime = TimeSpan.FromSeconds(1);
 
         private static readonly FieldInfo SupportField = typeof(WearNTear).GetField("m_support", BindingFlags.Instance | BindingFlags.NonPublic);
         private static readonly MethodInfo MaterialPropertiesMethod = typeof(WearNTear).GetMethod("GetMaterialProperties", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -134,13 +132,11 @@ namespace TelmeVia.Example
             LoadWorld();
             List<float> last = Snapshot();
             int unchanged = 0;
-            Stopwatch sinceChange = Stopwatch.StartNew();
-            for (int frame = 0; frame < MaximumSettleFrames && (unchanged < SettledFrames || sinceChange.Elapsed < SettledTime); frame++)
+            for (int frame = 0; frame < MaximumSettleFrames && unchanged < SettledFrames; frame++)
             {
                 RunFrames(1);
                 List<float> current = Snapshot();
                 unchanged = current.SequenceEqual(last) ? unchanged + 1 : 0;
-                if (unchanged == 0) sinceChange.Restart();
                 last = current;
             }
         }

@@ -7,6 +7,7 @@
  */
 using System;
 using System.IO;
+using System.Threading;
 using BepInEx;
 using TelmeVia.Example;
 using Xunit;
@@ -17,6 +18,15 @@ namespace TelmeVia.Tests
 {
     public sealed class Host : IDisposable
     {
+        /// <summary>
+        /// The test runner blocks pool threads while a test runs; enough of them keep the
+        /// plug-in's frame solves from waiting for the pool to grow.
+        /// </summary>
+        static Host()
+        {
+            ThreadPool.SetMinThreads(8, 8);
+        }
+
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter log = new StringWriter();
 

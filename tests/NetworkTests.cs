@@ -1,0 +1,117 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace TelmeVia.Tests
+{
+    /// <summary>
+    /// Networked support, ownership, the active area and zones that are still loading.
+    /// </summary>
+    public sealed class NetworkTests
+    {
+        private static readonly string[] BeamWorld =
+        {
+            "ground 0",
+            "piece post Wood 0 1 0 0.4 2 0.4",
+            "piece beam Wood 1.2 2.1 0 2 0.2 0.2"
+        };
+
+        [Fact]
+        public void OwnerWritesSupportAndOnlyChangesPastTheEpsilonOrAcrossTheMinimum()
+        {
+            using Host host = new Host("[4 Networking]\nOwnership Recheck Seconds = 0.5\nNetwork Absolute Write Epsilon = 100\n");
+            host.Run(BeamWorld);
+            host.Run("settle");
+            float written = host.World.Support("beam");
+            Assert.Equal(written, host.World.NetworkSupport("beam"));
+
+            host.Settings.MaterialPreset.Value = Config.MaterialBalancePreset.Generous;
+            host.World.Settle();
+            Assert.True(host.World.Support("beam") > written + 1f);
+            Assert.Equal(written, host.World.NetworkSupport("beam"));
+
+            host.Run("remove post", "settle");
+            Assert.Equal(0f, host.World.NetworkSupport("beam"));
+        }
+
+        [Fact]
+        public void OnlyTheOwnerWritesAndRegainedOwnershipWritesAtOnce()
+        {
+            using Host host = new Host("[4 Networking]\nOwnership Recheck Seconds = 0.5\nNetwork Absolute Write Epsilon = 50\n");
+            host.Run(BeamWorld);
+            ZDO beam = host.World.Piece("beam").GetComponent<ZNetView>().GetZDO();
+            beam.Owned = false;
+            host.Run("settle");
+            Assert.True(float.IsNaN(host.World.NetworkSupport("beam")));
+            Assert.Equal(100f, host.World.NetworkSupport("post"));
+
+            beam.Set(ZDOVars.s_support, host.World.Support("beam") - 9f);
+            beam.Owned = true;
+            host.World.RunFrames(60);
+            Assert.Equal(host.World.Support("beam"), host.World.NetworkSupport("beam"));
+        }
+
+        [Fact]
+        public void WritesPastThePerFrameBudgetAreDeferred()
+        {
+            using Host host = new Host("[4 Networking]\nOwnership Recheck Seconds = 0.5\nMaximum Support ZDO Writes Per Frame = 1\n");
+            host.Run("ground 0");
+            for (int index = 0; index < 5; index++) host.Run("piece cloud" + index + " Wood " + index * 2 + " 10 0 1 1 1");
+            host.World.LoadWorld();
+
+            int written = 0;
+            for (int frame = 0; frame < 600 && written < 5; frame++)
+            {
+                host.World.RunFrames(1);
+                int now = Enumerable.Range(0, 5).Count(index => !float.IsNaN(host.World.NetworkSupport("cloud" + index)));
+                Assert.InRange(now - written, 0, 1);
+                written = now;
+            }
+            Assert.Equal(5, written);
+        }
+
+        [Theory]
+        [InlineData(false, 100f)]
+        [InlineData(true, 0f)]
+        public void ClientsManageOnlyTheActiveAreaWhileADedicatedServerManagesAll(bool dedicated, float farSupport)
+        {
+            using Host host = new Host();
+            host.World.Net.Dedicated = dedicated;
+            host.Run("ground 0", "piece near Wood 0 10 0 1 1 1", "piece far Wood 1000 10 0 1 1 1", "settle");
+
+            Assert.Equal(0f, host.World.Support("near"));
+            Assert.Equal(farSupport, host.World.Support("far"));
+        }
+
+        [Fact]
+        public void PiecesLeftBehindArePrunedWhenThePlayerMovesAway()
+        {
+            using Host host = new Host("[9 Diagnostics]\nRuntime Diagnostics Level = Summary\nEnable Information Logging = true\n" +
+                                       "Statistics Interval Seconds = 0.5\n");
+            host.Run(BeamWorld);
+            host.Run("settle");
+            Assert.Contains("pruned=0", host.Log);
+
+            host.World.Net.ReferencePosition = new UnityEngine.Vector3(1000f, 0f, 0f);
+            host.World.RunFrames(120);
+            Assert.Contains("pruned=2", host.Log);
+        }
+
+        [Fact]
+        public void IslandTouchingALoadingZoneKeepsItsHeldSupportUntilTheZoneIsReady()
+        {
+            using Host host = new Host();
+            host.Run(BeamWorld);
+            host.Run("settle");
+            float held = host.World.Support("beam");
+            host.World.Scene.LoadingZones.Add(ZoneSystem.GetZone(UnityEngine.Vector3.zero));
+
+            host.Run("remove post", "settle");
+            Assert.Equal(held, host.World.Support("beam"));
+
+            host.World.Scene.LoadingZones.Clear();
+            host.World.Settle();
+            Assert.Equal(0f, host.World.Support("beam"));
+        }
+    }
+}

@@ -61,28 +61,50 @@ namespace TelmeVia.Tests
             Assert.Equal(0f, frame.World.Support("cloud"));
         }
 
-        [Fact]
-        public void FramePhysicsIslandOverMaximumBodiesOpensTheBreakerAndHoldsSupport()
+        /// <summary>
+        /// An island over the body limit, or a solve that does not converge within the iteration
+        /// limit, opens the breaker; the frame model then holds support and protects new pieces.
+        /// </summary>
+        [Theory]
+        [InlineData("Maximum Bodies = 2", "FramePhysics body limit exceeded")]
+        [InlineData("Maximum Iterations = 10", "Frame solve failed")]
+        public void FramePhysicsFailureOpensTheBreakerAndHoldsSupport(string limit, string failure)
         {
-            using Host host = new Host("[0 General]\nStructural Model = FramePhysics\n[5 Frame Physics]\nMaximum Bodies = 2\n");
-            host.Run(BeamWorld);
-            host.Run("piece beam2 Wood 3.2 2.1 0 2 0.2 0.2", "settle");
+            using Host host = new Host("[0 General]\nStructural Model = FramePhysics\n[5 Frame Physics]\n" + limit + "\n");
+            host.Run("ground 0", "piece post Wood 0 1 0 0.4 2 0.4");
+            for (int index = 0; index < 12; index++) host.Run("piece beam" + index + " Wood " + (1.2f + 2 * index) + " 2.1 0 2 0.2 0.2");
+            host.Run("settle");
 
-            Assert.Contains("FramePhysics body limit exceeded", host.Log);
-            Assert.Equal(100f, host.World.Support("beam2"));
+            Assert.Contains("Replacement circuit breaker opened for this world session. " + failure, host.Log);
+            Assert.Equal(100f, host.World.Support("beam0"));
+        }
+
+        [Fact]
+        public void FramePhysicsHoldsAnIslandWithoutStructuralGeometryWhileOtherIslandsSolve()
+        {
+            using Host host = new Host("[0 General]\nStructural Model = FramePhysics\n");
+            host.Run(BeamWorld);
+            host.World.Piece("beam").GetComponent<UnityEngine.BoxCollider>().isTrigger = true;
+            host.Run("settle");
+
+            Assert.Contains("FramePhysics: no supported structural geometry for beam#", host.Log);
+            Assert.DoesNotContain("circuit breaker opened", host.Log);
+            Assert.Equal(100f, host.World.Support("beam"));
+            Assert.Equal(0f, host.World.Support("cloud"));
         }
 
         [Fact]
         public void ObserveModeLeavesTheGameItsValueAndReportsTheDifferences()
         {
             using Host host = new Host("[0 General]\nIntegrity Mode = Observe\n[9 Diagnostics]\nRuntime Diagnostics Level = Summary\n" +
-                                       "Enable Information Logging = true\nStatistics Interval Seconds = 0.5\n");
+                                       "Enable Information Logging = true\nStatistics Interval Seconds = 0.5\nVerbose Logging = true\n");
             host.Run(BeamWorld);
             host.Run("settle");
 
             Assert.Equal(100f, host.World.Support("cloud"));
             Assert.True(float.IsNaN(host.World.NetworkSupport("cloud")));
             Assert.Matches(@"BetterBuild top differences: .*cloud#\d+\[Wood\]:v=100\.0,g=0\.0", host.Log);
+            Assert.Contains("Support difference cloud#", host.Log);
         }
 
         [Fact]

@@ -45,10 +45,8 @@ namespace TelmeVia.Example
         {
             this.output = output;
             pluginGuid = typeof(Launch).GetCustomAttribute<BepInPlugin>().GUID;
-            PluginInfo info = new PluginInfo();
-            Chainloader.PluginInfos[pluginGuid] = info;
+            Chainloader.PluginInfos[pluginGuid] = new PluginInfo();
             Plugin = Create("BepInEx_Manager").AddComponent<Launch>();
-            info.Instance = Plugin;
             new ZDOMan();
             Create("_ZoneSystem").AddComponent<ZoneSystem>();
             Net = Create("_ZNet").AddComponent<ZNet>();

@@ -21,12 +21,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -40,7 +38,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -12,7 +12,6 @@ namespace ServerSync
 {
 	internal sealed class ConfigSync
 	{
-		public readonly string Name;
 		public string DisplayName;
 		public string CurrentVersion;
 		public string MinimumRequiredVersion;
@@ -21,7 +20,6 @@ namespace ServerSync
 
 		public ConfigSync(string name)
 		{
-			Name = name;
 		}
 
 		public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
@@ -41,9 +39,6 @@ namespace ServerSync
 
 	internal abstract class CustomSyncedValueBase
 	{
-		public readonly string Identifier;
-		public readonly Type Type;
-		public readonly int Priority;
 		public object LocalBaseValue;
 		/// <summary>
 		/// True while no server's value is in force, so a locally assigned value takes effect.
@@ -52,9 +47,6 @@ namespace ServerSync
 
 		protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
 		{
-			Identifier = identifier;
-			Type = type;
-			Priority = priority;
 		}
 
 		public object BoxedValue { get; set; }

@@ -92,8 +92,9 @@ namespace TelmeVia.Tests
             host.Run("ground 0", "piece cloud Wood 0 10 0 1 1 1");
             Assert.False(Launch.WorldSessionActive);
 
-            host.World.Settle();
+            host.World.LoadWorld();
             Assert.True(Launch.WorldSessionActive);
+            host.World.Settle();
             Assert.Equal(0f, host.World.Support("cloud"));
 
             UnityEngine.Object.Destroy(host.World.Scene);

@@ -70,6 +70,32 @@ namespace TelmeVia.Tests
             Assert.Equal(5, written);
         }
 
+        [Fact]
+        public void WritesDeferredInAnOwnershipSweepAreRetriedWithinMoments()
+        {
+            using Host host = new Host("[4 Networking]\nOwnership Recheck Seconds = 10\nMaximum Support ZDO Writes Per Frame = 1\n");
+            host.Run("ground 0");
+            for (int index = 0; index < 8; index++)
+            {
+                host.Run("piece post" + index + " Wood " + index * 3 + " 1 0 0.4 2 0.4",
+                         "piece beam" + index + " Wood " + (index * 3 + 1.2f) + " 2.1 0 2 0.2 0.2");
+            }
+            string[] names = Enumerable.Range(0, 8).SelectMany(index => new[] { "post" + index, "beam" + index }).ToArray();
+            host.World.LoadWorld();
+
+            int written = 0, firstFrame = -1, frame = 0;
+            for (; frame < 900 && written < names.Length; frame++)
+            {
+                host.World.RunFrames(1);
+                int now = names.Count(name => !float.IsNaN(host.World.NetworkSupport(name)));
+                Assert.InRange(now - written, 0, 1);
+                if (written == 0 && now > 0) firstFrame = frame;
+                written = now;
+            }
+            Assert.Equal(names.Length, written);
+            Assert.InRange(frame - firstFrame, 0, 60);
+        }
+
         [Theory]
         [InlineData(false, 100f)]
         [InlineData(true, 0f)]
@@ -95,6 +121,23 @@ namespace TelmeVia.Tests
             host.World.Net.ReferencePosition = new UnityEngine.Vector3(1000f, 0f, 0f);
             host.World.RunFrames(120);
             Assert.Contains("pruned=2", host.Log);
+        }
+
+        [Fact]
+        public void ALoadingZoneAtWorldLoadOpensNoBreakerAndIsSolvedOnceReady()
+        {
+            using Host host = new Host();
+            host.Run(BeamWorld);
+            host.Run("piece beam2 Wood 3.2 2.1 0 2 0.2 0.2");
+            host.World.LoadWorld();
+            host.World.Scene.LoadingZones.Add(ZoneSystem.GetZone(UnityEngine.Vector3.zero));
+            host.World.RunFrames(120);
+
+            host.World.Scene.LoadingZones.Clear();
+            host.Run("settle", "remove post", "settle");
+            Assert.DoesNotContain("breaker opened", host.Log);
+            Assert.Equal(0f, host.World.Support("beam"));
+            Assert.Equal(0f, host.World.Support("beam2"));
         }
 
         [Fact]

@@ -1161,7 +1161,7 @@ namespace TelmeVia.Runtime
             else if (result == ZdoWriteResult.SkippedBudget)
             {
                 // A budget skip retries this node 0.05 s later and pulls the next sweep forward,
-                // so the retry does not wait a full recheck interval.
+                // so the retry does not wait a full recheck interval; a sweep's end keeps it.
                 node.NextOwnershipCheckTime = currentRealtimeSinceStartup + 0.05f;
                 nextOwnershipSweepTime = Math.Min(nextOwnershipSweepTime, node.NextOwnershipCheckTime);
                 if (diagnosticsEnabled)
@@ -1427,7 +1427,7 @@ namespace TelmeVia.Runtime
 
             // Arming is tried on the first frame with no queued or active graph work.
             // ValidateGraphForReplacement must then find every live node ready with finite
-            // support, otherwise the session is faulted instead.
+            // support, or held with no pending work, otherwise the session is faulted instead.
             if (!replacementArmed && !replacementFaulted && IsGraphSettled())
             {
                 string failure;
@@ -1458,10 +1458,10 @@ namespace TelmeVia.Runtime
         }
 
         /// <summary>
-        /// Dead nodes are ignored. In the frame model, a node held because its island lacked usable
-        /// geometry is also accepted, as long as it has no pending work. Every other live node must
-        /// be prepared, ready, clean and unqueued, and must carry support within the material
-        /// range.
+        /// Dead nodes are ignored. A node under the streaming hold, and in the frame model a node
+        /// held because its island lacked usable geometry, is also accepted, as long as it has no
+        /// pending work. Every other live node must be prepared, ready, clean and unqueued, and
+        /// must carry support within the material range.
         /// </summary>
         private bool ValidateGraphForReplacement(out string failure)
         {
@@ -1475,6 +1475,12 @@ namespace TelmeVia.Runtime
                 if (structuralModel == StructuralModel.FramePhysics && node.FrameGeometryHeld && node.IsPrepared &&
                     !node.GeometryDirty && !node.ContactsDirty && !node.PrepareQueued &&
                     !node.RefreshQueued && !node.SolveQueued && !node.IsReady && !node.SupportValid)
+                {
+                    continue;
+                }
+
+                if (node.StreamingHoldingSupport && !node.GeometryDirty && !node.ContactsDirty &&
+                    !node.PrepareQueued && !node.RefreshQueued && !node.SolveQueued)
                 {
                     continue;
                 }
@@ -1942,6 +1948,7 @@ namespace TelmeVia.Runtime
             {
                 ownerSweepActive = activeNodeIds.Count > 0;
                 ownerSweepIndex = 0;
+                nextOwnershipSweepTime = Mathf.Infinity;
                 if (!ownerSweepActive)
                 {
                     nextOwnershipSweepTime = realtimeSinceStartup + cachedOwnershipRecheckSeconds;
@@ -2012,7 +2019,7 @@ namespace TelmeVia.Runtime
                 {
                     ownerSweepActive = false;
                     ownerSweepIndex = 0;
-                    nextOwnershipSweepTime = currentRealtimeSinceStartup + cachedOwnershipRecheckSeconds;
+                    nextOwnershipSweepTime = Math.Min(nextOwnershipSweepTime, currentRealtimeSinceStartup + cachedOwnershipRecheckSeconds);
                     return true;
                 }
 

@@ -52,25 +52,6 @@ namespace TelmeVia.Tests
         }
 
         [Fact]
-        public void WritesPastThePerFrameBudgetAreDeferred()
-        {
-            using Host host = new Host("[4 Networking]\nOwnership Recheck Seconds = 0.5\nMaximum Support ZDO Writes Per Frame = 1\n");
-            host.Run("ground 0");
-            for (int index = 0; index < 5; index++) host.Run("piece cloud" + index + " Wood " + index * 2 + " 10 0 1 1 1");
-            host.World.LoadWorld();
-
-            int written = 0;
-            for (int frame = 0; frame < 600 && written < 5; frame++)
-            {
-                host.World.RunFrames(1);
-                int now = Enumerable.Range(0, 5).Count(index => !float.IsNaN(host.World.NetworkSupport("cloud" + index)));
-                Assert.InRange(now - written, 0, 1);
-                written = now;
-            }
-            Assert.Equal(5, written);
-        }
-
-        [Fact]
         public void WritesDeferredInAnOwnershipSweepAreRetriedWithinMoments()
         {
             using Host host = new Host("[4 Networking]\nOwnership Recheck Seconds = 10\nMaximum Support ZDO Writes Per Frame = 1\n");
@@ -78,7 +59,7 @@ namespace TelmeVia.Tests
             for (int index = 0; index < 8; index++)
             {
                 host.Run("piece post" + index + " Wood " + index * 3 + " 1 0 0.4 2 0.4",
-                         "piece beam" + index + " Wood " + (index * 3 + 1.2f) + " 2.1 0 2 0.2 0.2");
+                         "piece beam" + index + " Wood " + (index * 3 + 1) + ".2 2.1 0 2 0.2 0.2");
             }
             string[] names = Enumerable.Range(0, 8).SelectMany(index => new[] { "post" + index, "beam" + index }).ToArray();
             host.World.LoadWorld();

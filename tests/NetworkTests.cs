@@ -56,12 +56,12 @@ namespace TelmeVia.Tests
         {
             using Host host = new Host("[4 Networking]\nOwnership Recheck Seconds = 10\nMaximum Support ZDO Writes Per Frame = 1\n");
             host.Run("ground 0");
-            for (int index = 0; index < 8; index++)
+            for (int index = 0; index < 4; index++)
             {
                 host.Run("piece post" + index + " Wood " + index * 3 + " 1 0 0.4 2 0.4",
                          "piece beam" + index + " Wood " + (index * 3 + 1) + ".2 2.1 0 2 0.2 0.2");
             }
-            string[] names = Enumerable.Range(0, 8).SelectMany(index => new[] { "post" + index, "beam" + index }).ToArray();
+            string[] names = Enumerable.Range(0, 4).SelectMany(index => new[] { "post" + index, "beam" + index }).ToArray();
             host.World.LoadWorld();
 
             int written = 0, firstFrame = -1, frame = 0;

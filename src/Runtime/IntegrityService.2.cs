@@ -1299,6 +1299,7 @@ namespace TelmeVia.Runtime
             {
                 ownerSweepActive = activeNodeIds.Count > 0;
                 ownerSweepIndex = 0;
+                nextOwnershipSweepTime = Mathf.Infinity;
                 if (!ownerSweepActive)
                     nextOwnershipSweepTime = realtimeSinceStartup + cachedOwnershipRecheckSeconds;
             }
@@ -1350,7 +1351,7 @@ namespace TelmeVia.Runtime
                 {
                     ownerSweepActive = false;
                     ownerSweepIndex = 0;
-                    nextOwnershipSweepTime = currentRealtimeSinceStartup + cachedOwnershipRecheckSeconds;
+                    nextOwnershipSweepTime = Math.Min(nextOwnershipSweepTime, currentRealtimeSinceStartup + cachedOwnershipRecheckSeconds);
                     return true;
                 }
 

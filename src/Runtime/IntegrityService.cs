@@ -14,10 +14,11 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using BepInEx.Logging;
 using TelmeVia.Config;
 using TelmeVia.Core;
-using CoreMaterialProfile = TelmeVia.Core.MaterialProfile;
 using UnityEngine;
 
 namespace TelmeVia.Runtime
@@ -37,7 +38,7 @@ namespace TelmeVia.Runtime
         private const float CacheReleaseSweepIntervalSeconds = 5f;
 
         private readonly ManualLogSource log;
-        private readonly TelmeVia.Config.BetterBuildConfig config;
+        private readonly BetterBuildConfig config;
         /// <summary>
         /// Graph nodes keyed by the WearNTear's Unity instance ID. Every other collection here
         /// refers to nodes by that ID, so a failed lookup means the node was removed and the entry
@@ -125,8 +126,8 @@ namespace TelmeVia.Runtime
         /// Background task running the frame solver. frameCancellation is cancelled whenever the
         /// graph mutates or the solve is abandoned, and a fresh source is created for each launch.
         /// </summary>
-        private System.Threading.Tasks.Task<FrameResult> frameTask;
-        private System.Threading.CancellationTokenSource frameCancellation;
+        private Task<FrameResult> frameTask;
+        private CancellationTokenSource frameCancellation;
         private FrameResult frameResult;
         private double lastFrameSolveMilliseconds;
         private int lastFrameIterations;
@@ -319,7 +320,7 @@ namespace TelmeVia.Runtime
         /// Creates the pools and the spatial hash, then reads diagnostics and options with time 0.
         /// BeginWorldSession repeats both with the real time.
         /// </summary>
-        internal IntegrityService(ManualLogSource logger, TelmeVia.Config.BetterBuildConfig settings)
+        internal IntegrityService(ManualLogSource logger, BetterBuildConfig settings)
         {
             log = logger;
             config = settings;
@@ -403,7 +404,7 @@ namespace TelmeVia.Runtime
             nextReconcileTime = realtimeSinceStartup;
             nextReferenceZoneCheckTime = realtimeSinceStartup;
             nextOwnershipSweepTime = realtimeSinceStartup;
-            nextCacheReleaseSweepTime = realtimeSinceStartup + 5f;
+            nextCacheReleaseSweepTime = realtimeSinceStartup + CacheReleaseSweepIntervalSeconds;
         }
 
         /// <summary>
@@ -1971,7 +1972,7 @@ namespace TelmeVia.Runtime
                 cacheReleaseSweepIndex = 0;
                 if (!cacheReleaseSweepActive)
                 {
-                    nextCacheReleaseSweepTime = realtimeSinceStartup + 5f;
+                    nextCacheReleaseSweepTime = realtimeSinceStartup + CacheReleaseSweepIntervalSeconds;
                 }
             }
             else if (!cacheReleaseEnabled)
@@ -2049,7 +2050,7 @@ namespace TelmeVia.Runtime
                 {
                     cacheReleaseSweepActive = false;
                     cacheReleaseSweepIndex = 0;
-                    nextCacheReleaseSweepTime = currentRealtimeSinceStartup + 5f;
+                    nextCacheReleaseSweepTime = currentRealtimeSinceStartup + CacheReleaseSweepIntervalSeconds;
                     return true;
                 }
 
@@ -3055,7 +3056,7 @@ namespace TelmeVia.Runtime
             if (!target.RequiresSupport || target.IsAnchor) return target.Material.MaxSupport;
             float direct = 0f;
             bool blended = structuralModel == StructuralModel.VanillaFlexible;
-            CoreMaterialProfile material = target.Material;
+            MaterialProfile material = target.Material;
             if (blended)
             {
                 material.HorizontalLossPerMeter *= cachedFlexibleLossMultiplier;
@@ -3155,12 +3156,12 @@ namespace TelmeVia.Runtime
                 // An earlier task that is still running blocks this launch, and the call returns
                 // false until it finishes.
                 if (frameTask != null && !frameTask.IsCompleted) return false;
-                if (frameTask != null) { FrameResult stale = frameTask.GetAwaiter().GetResult(); frameTask = null; }
+                if (frameTask != null) { frameTask.GetAwaiter().GetResult(); frameTask = null; }
                 // Each launch gets a fresh token, so cancelling an old solve cannot stop the new
                 // one.
                 if (frameCancellation != null) frameCancellation.Dispose();
-                frameCancellation = new System.Threading.CancellationTokenSource();
-                System.Threading.CancellationToken token = frameCancellation.Token;
+                frameCancellation = new CancellationTokenSource();
+                CancellationToken token = frameCancellation.Token;
                 // The lambda captures these locals, so later clearing or replacing frameBodies and
                 // frameConnections does not change what the running task reads.
                 FrameBody[] bodies = frameBodies;
@@ -3169,7 +3170,7 @@ namespace TelmeVia.Runtime
                 // being passed to the solver.
                 int iterations = Mathf.Clamp(config.FrameMaximumIterations.Value, 10, 10000);
                 double maxMs = Mathf.Clamp(config.FrameMaximumMilliseconds.Value, 10f, 10000f);
-                frameTask = System.Threading.Tasks.Task.Run(() => FrameSolver.Solve(bodies, connections, iterations, 1e-7, maxMs, token));
+                frameTask = Task.Run(() => FrameSolver.Solve(bodies, connections, iterations, 1e-7, maxMs, token));
                 solvePhase = SolvePhase.FrameWait;
                 return true;
             }
@@ -3657,7 +3658,7 @@ namespace TelmeVia.Runtime
             nextOwnershipSweepTime = Math.Min(
                 nextOwnershipSweepTime,
                 realtimeSinceStartup + cachedOwnershipRecheckSeconds);
-            nextCacheReleaseSweepTime = Math.Min(nextCacheReleaseSweepTime, realtimeSinceStartup + 5f);
+            nextCacheReleaseSweepTime = Math.Min(nextCacheReleaseSweepTime, realtimeSinceStartup + CacheReleaseSweepIntervalSeconds);
             runtimeOptionsDirty = false;
         }
 
@@ -3828,7 +3829,7 @@ namespace TelmeVia.Runtime
         /// above it. Example: a maximum of 100 accepts 100.05 but rejects 100.2, and a negative
         /// maximum is treated as 0.
         /// </summary>
-        private static bool IsFiniteSupport(float support, CoreMaterialProfile material)
+        private static bool IsFiniteSupport(float support, MaterialProfile material)
         {
             if (float.IsNaN(support) || float.IsInfinity(support) || support < 0f)
             {
@@ -3843,7 +3844,7 @@ namespace TelmeVia.Runtime
         /// Maps support onto 0..1 across the material's range. Example: minimum 5, maximum 105 and
         /// support 55 give 50/100 = 0.5. A range of 0.0001 or less becomes a step at the minimum.
         /// </summary>
-        private static float NormalizeSupport(float support, CoreMaterialProfile material)
+        private static float NormalizeSupport(float support, MaterialProfile material)
         {
             float range = material.MaxSupport - material.MinSupport;
             if (range <= 0.0001f)

@@ -99,7 +99,7 @@ namespace TelmeVia.Patches
             [HarmonyFinalizer]
             private static Exception Finalizer(Exception __exception, UpdateSupportPatchState __state)
             {
-                if (__state.SuppressedVanillaCacheInvalidation) suppressClearCacheDirty = System.Math.Max(0, suppressClearCacheDirty - 1);
+                if (__state.SuppressedVanillaCacheInvalidation) suppressClearCacheDirty = Math.Max(0, suppressClearCacheDirty - 1);
                 if (__state.TimingEnabled && Launch.Integrity != null) Launch.Integrity.RecordUpdateSupportTiming(__state.VanillaPath, Stopwatch.GetTimestamp() - __state.StartTicks);
                 return __exception;
             }

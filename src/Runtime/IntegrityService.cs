@@ -1232,7 +1232,7 @@ namespace TelmeVia.Runtime
             bool wouldSurvive = !node.RequiresSupport || vanillaSupport >= node.Material.MinSupport;
             // The visual threshold is clamped to 0..1 because it is compared against normalized
             // support.
-            float normalizedEpsilon = Mathf.Clamp01(config.VisualDifferenceThreshold.Value);
+            float visualThreshold = Mathf.Clamp01(config.VisualDifferenceThreshold.Value);
             Vector3 position = instance.transform.position;
             Vector2Int zone = GetZoneCoordinate(position);
             Vector3 referencePosition = ZNet.instance == null
@@ -1249,7 +1249,7 @@ namespace TelmeVia.Runtime
                 node.GraphSupport,
                 wouldSurvive,
                 node.GraphStable,
-                normalizedEpsilon,
+                visualThreshold,
                 config.ComparisonChangeEpsilon.Value,
                 position,
                 zone.x,
@@ -1575,7 +1575,7 @@ namespace TelmeVia.Runtime
                                       window.VisualMismatches > 0L);
             // In Replace mode, any lookup, invalid support, exception or circuit trip in this
             // window, or a fault still standing, is worth writing.
-            bool hasObserveProblems = mode == IntegrityMode.Replace &&
+            bool hasReplacementProblems = mode == IntegrityMode.Replace &&
                                       ((stats.WindowReplacementRequests > 0L ||
                                         stats.WindowReplacementInvalidSupport > 0L ||
                                         stats.WindowReplacementExceptions > 0L ||
@@ -1587,7 +1587,7 @@ namespace TelmeVia.Runtime
             bool idleHeartbeatDue = realtimeSinceStartup >= nextIdleHeartbeatTime;
             bool shouldRecordStatisticsWindow =
                 config.LogIdleStatistics.Value || workPending || stateChanged ||
-                hasWindowWarnings || hasObserveProblems || hasProfilerActivity || idleHeartbeatDue;
+                hasWindowWarnings || hasReplacementProblems || hasProfilerActivity || idleHeartbeatDue;
 
             if (shouldRecordStatisticsWindow)
             {
@@ -2707,12 +2707,12 @@ namespace TelmeVia.Runtime
 
             // With unchanged links, a newly queued solve still needs the debounce pushed forward,
             // which MutatedGraph would otherwise have done.
-            bool forwardDescendantQueued = QueueSolve(target);
+            bool enqueuedSolve = QueueSolve(target);
             if (result != LinkCommitResult.None)
             {
                 MutatedGraph();
             }
-            else if (forwardDescendantQueued)
+            else if (enqueuedSolve)
             {
                 DelaySolves();
             }

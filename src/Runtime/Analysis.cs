@@ -43,7 +43,7 @@ namespace TelmeVia.Runtime
             switch (WearNTearAccess.GetMaterialType(node.Instance))
             {
                 case WearNTear.MaterialType.HardWood:
-                case (WearNTear.MaterialType)8:
+                case WearNTear.MaterialType.Ashwood:
                     density = 650.0; young = 1.1e10; tensionStrength = 1.8e7; compressionStrength = 2.8e7;
                     break;
                 case WearNTear.MaterialType.Iron:
@@ -51,11 +51,9 @@ namespace TelmeVia.Runtime
                     break;
                 case WearNTear.MaterialType.Stone:
                 case WearNTear.MaterialType.Marble:
-                // Cast enum values land in the same branch as the named cases above them and get
-                // the same figures.
-                case (WearNTear.MaterialType)5:
-                case (WearNTear.MaterialType)6:
-                case (WearNTear.MaterialType)7:
+                case WearNTear.MaterialType.Ashstone:
+                case WearNTear.MaterialType.Ancient:
+                case WearNTear.MaterialType.Grausten:
                     density = 2400.0; young = 2.0e10; tensionStrength = 3.0e5; compressionStrength = 3.0e7;
                     break;
             }
